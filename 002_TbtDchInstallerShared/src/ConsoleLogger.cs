@@ -31,9 +31,7 @@ namespace TbtDchInstallerShared
             [CallerLineNumber] int line = 0)
         {
             var shortFilePath = _ToShortFileName(filepath);
-            // The hh specifier is a 12-hour clock, so morning and evening entries show the same
-            // hour.
-            var str = string.Format("{0}: {1:hh:mm:ss.fff} [{2}@{3}:{4}] {5}", _name, DateTime.Now, member, shortFilePath, line, strMessage);
+            var str = string.Format("{0}: {1:HH:mm:ss.fff} [{2}@{3}:{4}] {5}", _name, DateTime.Now, member, shortFilePath, line, strMessage);
             Console.WriteLine(str);
             // The buffer exists only when storeToFile is true, so the null check is what skips
             // buffering.
@@ -62,7 +60,7 @@ namespace TbtDchInstallerShared
 
         private string _GetLogFileName()
         {
-            return string.Format("{0}\\{1}_log_{2:yyyy_MM_dd_hh_mm_ss}.txt", Path.GetTempPath(), _name, DateTime.Now);
+            return string.Format("{0}\\{1}_log_{2:yyyy_MM_dd_HH_mm_ss}.txt", Path.GetTempPath(), _name, DateTime.Now);
         }
 
         /// <summary>

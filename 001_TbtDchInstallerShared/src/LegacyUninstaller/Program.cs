@@ -29,17 +29,17 @@ namespace LegacyUninstaller
         static int Main(string[] args)
         {
             string logFile = string.Empty;
-            if (args.Length == 1)
-            {
-                // _logger is still null here, so this message is never written.
-                _logger?.Log("Assuming first parameter is log file name");
-                logFile = $"/log \"{args[0].Replace("\"", "")}\"";
-            }
 
             // Dispose writes the buffered log to the temp folder, including on the early returns
             // below.
             using (_logger = new ConsoleLogger("TBT-DCH-UNINSTALL-W32", true))
             {
+                if (args.Length == 1)
+                {
+                    _logger?.Log("Assuming first parameter is log file name");
+                    logFile = $"/log \"{args[0].Replace("\"", "")}\"";
+                }
+
                 try
                 {
                     Guid? w32ProductId = _GetProductCode(_legacyUpgradeCode);

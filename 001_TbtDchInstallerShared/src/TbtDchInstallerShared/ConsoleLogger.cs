@@ -36,10 +36,9 @@ namespace TbtDchInstallerShared
             [CallerLineNumber] int line = 0)
         {
             string shortFilePath = _ToShortFileName(filepath);
-            // Example: "APP: 03:04:05.123 [Main@LegacyUninstaller\Program.cs:366] text". The "hh"
-            // is a 12-hour clock with no AM/PM marker.
+            // Example: "APP: 15:04:05.123 [Main@LegacyUninstaller\Program.cs:366] text".
             string newMessage =
-                $"{_name}: {DateTime.Now:hh:mm:ss.fff} [{member}@{shortFilePath}:{line}] {strMessage}";
+                $"{_name}: {DateTime.Now:HH:mm:ss.fff} [{member}@{shortFilePath}:{line}] {strMessage}";
 
             Console.WriteLine(newMessage);
 
@@ -83,9 +82,8 @@ namespace TbtDchInstallerShared
 
         private string _GetLogFileName()
         {
-            // The temp path already ends in a separator, so the name holds a doubled backslash;
-            // the 12-hour stamp means two runs twelve hours apart can share a name.
-            return $@"{Path.GetTempPath()}\{_name}_log_{DateTime.Now:yyyy_MM_dd_hh_mm_ss}.txt";
+            // The temp path already ends in a separator, so the name holds a doubled backslash.
+            return $@"{Path.GetTempPath()}\{_name}_log_{DateTime.Now:yyyy_MM_dd_HH_mm_ss}.txt";
         }
 
         #endregion Private methods
