@@ -56,7 +56,7 @@ namespace TbtDchInstallerShared.Tests
         [Fact]
         public void RunProcessGivesMinusOneAndEmptyOutputAfterTimeout()
         {
-            int exitCode = ProcessRunner.RunProcess("sh", "-c \"echo lost; exec >&-; exec sleep 10\"",
+            int exitCode = ProcessRunner.RunProcess("sh", "-c \"echo lost; exec sleep 10\"",
                 out string output, null, 500);
 
             Assert.Equal(-1, exitCode);

@@ -25,14 +25,14 @@ namespace TbtDchInstallerShared
                 };
                 process.Start();
                 logger?.Log("Process started");
-                // Output is read to the end before waiting, which avoids a full pipe blocking the
-                // child; it also means this call returns only once the child closes its output, so
-                // the timeout counts from that point.
-                var toReturn = process.StandardOutput.ReadToEnd();
+                // Output is read in the background while waiting, which avoids a full pipe blocking
+                // the child and still lets the timeout apply to a child that keeps its output open.
+                var reading = process.StandardOutput.ReadToEndAsync();
                 process.WaitForExit(timeoutMs);
 
                 if (process.HasExited)
                 {
+                    var toReturn = reading.Result;
                     logger?.Log("Finished running process " + fileName + " with args - " + args);
                     logger?.Log("--------------------------------------------------------");
                     logger?.Log("Process output:");

@@ -32,15 +32,15 @@ namespace TbtDchInstallerShared
 
                 logger?.Log("Process started");
 
-                // Reading all output before waiting avoids a deadlock on a full pipe, but it also
-                // blocks until the process closes its output, so the timeout only applies after
-                // that.
-                string stdOut = process.StandardOutput.ReadToEnd();
+                // Output is read in the background while waiting, which avoids a deadlock on a full
+                // pipe and still lets the timeout apply to a process that keeps its output open.
+                var stdOutReading = process.StandardOutput.ReadToEndAsync();
 
                 process.WaitForExit(timeoutMs);
 
                 if (process.HasExited)
                 {
+                    string stdOut = stdOutReading.Result;
                     logger?.Log($"Finished running process {fileName} with args - {args}");
                     logger?.Log("--------------------------------------------------------");
                     logger?.Log("Process output:");
