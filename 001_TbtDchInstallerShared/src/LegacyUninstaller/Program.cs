@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
+using System.Threading;
 using Microsoft.Win32;
 using TbtDchInstallerShared;
 
@@ -186,12 +188,20 @@ namespace LegacyUninstaller
             // Removal runs through runas with a restricted trust level; the path is quoted so
             // spaces survive.
             int res = ProcessRunner.RunSystemToolInProcess("cmd.exe",
-                @"runas /trustlevel:0x20000 ""cmd /c rmdir /q /s " + w32InstallDir + @"""",
+                @"/c runas /trustlevel:0x20000 ""cmd /c rmdir /q /s " + w32InstallDir + @"""",
                 out string msiexecOutput, log, 60000);
 
             if (res != ExitCodeSuccess)
             {
                 throw new Exception($"Couldn't delete the install directory {w32InstallDir}");
+            }
+
+            // runas returns once the removal has started, so wait up to the same timeout for the
+            // folder to go.
+            var waited = Stopwatch.StartNew();
+            while (Directory.Exists(w32InstallDir) && waited.ElapsedMilliseconds < 60000)
+            {
+                Thread.Sleep(500);
             }
 
             // A zero exit code alone is not trusted; the folder must really be gone.
@@ -246,6 +256,7 @@ namespace LegacyUninstaller
             // If the upgrade code folder exists, check if there's a product code, else error out
             // There is usually a single product code. In this instance we're only retrieving the first value
             string productCodeRaw = folderKey.GetValueNames().FirstOrDefault();
+            folderKey.Dispose();
             if (string.IsNullOrEmpty(productCodeRaw))
             {
                 _logger.Log(
@@ -299,11 +310,13 @@ namespace LegacyUninstaller
         private static RegistryKey _GetRegistryKey(string registryPath)
         {
             // Open the 64-bit view of the HKLM portion of the registry
-            RegistryKey view32 =
-                RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            RegistryKey rewKey = view32.OpenSubKey(registryPath);
+            using (RegistryKey view32 =
+                RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            {
+                RegistryKey rewKey = view32.OpenSubKey(registryPath);
 
-            return rewKey;
+                return rewKey;
+            }
         }
 
         #endregion Private methods
