@@ -105,10 +105,10 @@ namespace TbtDchInstallerShared.Tests
             string packages = Directory.CreateDirectory(Path.Combine(_root, "packages")).FullName;
             Assert.Throws<DirectoryNotFoundException>(() => Utilities.GetWixBinariesPath());
 
-            Directory.CreateDirectory(Path.Combine(packages, "WixSharp.wix.bin.3.11.2", "tools", "bin"));
-            Directory.CreateDirectory(Path.Combine(packages, "WixSharp.wix.bin.3.14.0", "tools", "bin"));
+            Directory.CreateDirectory(Path.Combine(packages, "WixSharp.wix.bin.3.9.0", "tools", "bin"));
+            Directory.CreateDirectory(Path.Combine(packages, "WixSharp.wix.bin.3.10.0", "tools", "bin"));
 
-            Assert.Equal(Path.Combine(packages, "WixSharp.wix.bin.3.14.0", "tools", "bin"),
+            Assert.Equal(Path.Combine(packages, "WixSharp.wix.bin.3.10.0", "tools", "bin"),
                 Utilities.GetWixBinariesPath());
         }
 

@@ -10,13 +10,12 @@ namespace TbtDchInstallerShared
     {
         public static string GetWixBinariesPath()
         {
-            // Picks the lexically greatest matching folder, so "10" sorts before "9" when versions
-            // differ in digit count.
+            // Picks the folder with the greatest version number, so 10.x comes before 9.x.
             var wixbinpath = Directory.GetDirectories(@"..\packages", @"*WixSharp.wix.bin*");
             if (wixbinpath.Length == 0)
                 throw new DirectoryNotFoundException("Wix binaries aren't found in packages");
 
-            var wixpath = wixbinpath.OrderByDescending(d => d).ElementAt(0);
+            var wixpath = wixbinpath.OrderByDescending(d => new Version(Regex.Match(d, @"\d+(\.\d+)+").Value)).ElementAt(0);
             return Path.GetFullPath(wixpath + @"\tools\bin");
         }
 

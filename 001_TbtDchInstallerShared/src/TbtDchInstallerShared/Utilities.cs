@@ -20,10 +20,10 @@ namespace TbtDchInstallerShared
                 throw new DirectoryNotFoundException("Wix binaries aren't found in packages");
             }
 
-            // Ordinal descending sort picks the "latest" by string order, so a 10.x folder sorts
-            // before 9.x.
+            // The latest is picked by the version number in the folder name, so 10.x comes before 9.x.
             string wixBinariesPath = Path.GetFullPath(
-                versions.OrderByDescending(d => d).ElementAt(0) + @"\tools\bin");
+                versions.OrderByDescending(d => new Version(Regex.Match(d, @"\d+(\.\d+)+").Value)).ElementAt(0) +
+                @"\tools\bin");
 
             return wixBinariesPath;
         }
