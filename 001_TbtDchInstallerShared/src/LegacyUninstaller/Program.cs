@@ -38,7 +38,7 @@ namespace LegacyUninstaller
             {
                 if (args.Length == 1)
                 {
-                    _logger?.Log("Assuming first parameter is log file name");
+                    _logger.Log("Assuming first parameter is log file name");
                     logFile = $"/log \"{args[0].Replace("\"", "")}\"";
                 }
 
@@ -64,7 +64,7 @@ namespace LegacyUninstaller
                         out string msiexecOutput,
                         _logger, 60000);
 
-                    if (uninstallExitCode != 0)
+                    if (uninstallExitCode != ExitCodeSuccess)
                     {
                         _logger.Log("Error: the W32 driver couldn't be uninstalled.");
                         return ExitCodeW32MsiUninstallFailed;
@@ -189,7 +189,7 @@ namespace LegacyUninstaller
             // spaces survive.
             int res = ProcessRunner.RunSystemToolInProcess("cmd.exe",
                 @"/c runas /trustlevel:0x20000 ""cmd /c rmdir /q /s " + w32InstallDir + @"""",
-                out string msiexecOutput, log, 60000);
+                out _, log, 60000);
 
             if (res != ExitCodeSuccess)
             {
@@ -310,12 +310,10 @@ namespace LegacyUninstaller
         private static RegistryKey _GetRegistryKey(string registryPath)
         {
             // Open the 64-bit view of the HKLM portion of the registry
-            using (RegistryKey view32 =
+            using (RegistryKey view64 =
                 RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
-                RegistryKey rewKey = view32.OpenSubKey(registryPath);
-
-                return rewKey;
+                return view64.OpenSubKey(registryPath);
             }
         }
 
