@@ -47,14 +47,14 @@ namespace TbtDchInstallerShared
 
         #endregion Public methods
 
-        #region IDspose
+        #region IDisposable
 
         public void Dispose()
         {
             _FlushToFile();
         }
               
-        #endregion IDspose
+        #endregion IDisposable
 
         #region Private methods
 
