@@ -43,7 +43,7 @@ namespace TbtDchInstallerShared
             //instead of using pre-configured stored credentials
             if (File.Exists(TbtDchInstallerConfig.SignCredentialsFilePath))
             {
-                using (var file = new StreamReader(@"..\Scripts\Credentials.txt"))
+                using (var file = new StreamReader(TbtDchInstallerConfig.SignCredentialsFilePath))
                 {
                     var credentialsStr = file.ReadToEnd();
                     var credentials = credentialsStr.Split(' ');
