@@ -31,11 +31,11 @@ namespace TbtDchInstallerShared
             [CallerLineNumber] int line = 0)
         {
             var shortFilePath = _ToShortFileName(filepath);
-            var str = string.Format("{0}: {1:HH:mm:ss.fff} [{2}@{3}:{4}] {5}", _name, DateTime.Now, member, shortFilePath, line, strMessage);
-            Console.WriteLine(str);
+            var newMessage = string.Format("{0}: {1:HH:mm:ss.fff} [{2}@{3}:{4}] {5}", _name, DateTime.Now, member, shortFilePath, line, strMessage);
+            Console.WriteLine(newMessage);
             // The buffer exists only when storeToFile is true, so the null check is what skips
             // buffering.
-            _logBuffer?.Add(str);
+            _logBuffer?.Add(newMessage);
         }
 
         public void Dispose()

@@ -27,18 +27,18 @@ namespace TbtDchInstallerShared
                 logger?.Log("Process started");
                 // Output is read in the background while waiting, which avoids a full pipe blocking
                 // the child and still lets the timeout apply to a child that keeps its output open.
-                var reading = process.StandardOutput.ReadToEndAsync();
+                var stdOutReading = process.StandardOutput.ReadToEndAsync();
                 process.WaitForExit(timeoutMs);
 
                 if (process.HasExited)
                 {
-                    var toReturn = reading.Result;
+                    var stdOut = stdOutReading.Result;
                     logger?.Log("Finished running process " + fileName + " with args - " + args);
                     logger?.Log("--------------------------------------------------------");
                     logger?.Log("Process output:");
-                    logger?.Log(toReturn);
+                    logger?.Log(stdOut);
                     logger?.Log("--------------------------------------------------------");
-                    output = toReturn;
+                    output = stdOut;
                     return process.ExitCode;
                 }
 

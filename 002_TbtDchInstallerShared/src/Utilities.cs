@@ -11,11 +11,11 @@ namespace TbtDchInstallerShared
         public static string GetWixBinariesPath()
         {
             // Picks the folder with the greatest version number, so 10.x comes before 9.x.
-            var wixbinpath = Directory.GetDirectories(@"..\packages", @"*WixSharp.wix.bin*");
-            if (wixbinpath.Length == 0)
+            var versions = Directory.GetDirectories(@"..\packages", @"*WixSharp.wix.bin*");
+            if (versions.Length == 0)
                 throw new DirectoryNotFoundException("Wix binaries aren't found in packages");
 
-            var wixpath = wixbinpath.OrderByDescending(d => new Version(Regex.Match(d, @"\d+(\.\d+)+").Value)).ElementAt(0);
+            var wixpath = versions.OrderByDescending(d => new Version(Regex.Match(d, @"\d+(\.\d+)+").Value)).ElementAt(0);
             return Path.GetFullPath(wixpath + @"\tools\bin");
         }
 
